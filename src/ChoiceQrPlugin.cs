@@ -1,7 +1,5 @@
 using Resto.Front.Api;
 using Resto.Front.Api.Attributes;
-using Resto.Front.Api.Attributes.JetBrains;
-using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
 using System.Threading;

@@ -178,7 +178,7 @@ namespace LormeDor.Front.ChoiceQr.Rpc
 
         
         [JsonRpcMethod("CHECK_STREET")]
-        private async Task<string> CheckStreetInOrderAsync(Guid deliveryOrderId, Guid cityId, string street)  
+        public async Task<string> CheckStreetInOrderAsync(Guid deliveryOrderId, Guid cityId, string street)  
         {
             try
             {
@@ -206,6 +206,7 @@ namespace LormeDor.Front.ChoiceQr.Rpc
                             Resto.Front.Api.PluginContext.Operations.CreateStreet(streetGuid, street, rawCity, IikoHelper.GetCredentials());
                             System.Threading.Thread.Sleep(1500);
                            edit.ChangeDeliveryAddress(new Resto.Front.Api.Data.Brd.AddressDto(){StreetId = Resto.Front.Api.PluginContext.Operations.GetStreetById(streetGuid).Id}, Resto.Front.Api.PluginContext.Operations.GetDeliveryOrderById(deliveryOrderId));
+                           Resto.Front.Api.PluginContext.Operations.SubmitChanges(edit, IikoHelper.GetCredentials());
                           }
                         else
                         {

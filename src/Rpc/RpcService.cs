@@ -30,10 +30,11 @@ namespace LormeDor.Front.ChoiceQr.Rpc
         {
             Task.Run(async () =>
             {
+                JsonRpc jsonRpc = null;
                 try
                 {
                     var messageHandler = new WebSocketMessageHandler(e.WebSocket);
-                    _jsonRpc = new JsonRpc(messageHandler)
+                    _jsonRpc = jsonRpc = new JsonRpc(messageHandler)
                     {
                         CancelLocallyInvokedMethodsWhenConnectionIsClosed = true,
                         TraceSource = new TraceSource("Iiko / ChoiceQr", SourceLevels.Verbose)
@@ -54,7 +55,7 @@ namespace LormeDor.Front.ChoiceQr.Rpc
                 }
                 finally
                 {
-                    _jsonRpc.Dispose();
+                    jsonRpc?.Dispose();
                 }
             });
         }

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.Design;
 using System.Net.WebSockets;
 using Resto.Front.Api;
-using Resto.Front.Api.UI;
 
 namespace LormeDor.Front.ChoiceQr.Services.Helpers
 {

@@ -37,9 +37,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                 throw new Exception("Unable to get tips payment type from IikoWeb");
             }
 
-            // The first payment type of the matched donation is used, which need not be the one
-            // that matched.
-            var tipsPaymentType = donationType.PaymentTypes.FirstOrDefault();
+            var tipsPaymentType = donationType.PaymentTypes.First(pt => pt.Id == paymentInfo.Tips.PaymentTypeId);
             PluginContext.Operations.AddDonation(order, donationType, tipsPaymentType, null, true, GetTipsAmount(paymentInfo), credentials);
         }
 

@@ -1,0 +1,58 @@
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace LormeDor.Front.ChoiceQr.Tests
+{
+    public class StartTests
+    {
+        [Fact]
+        public void StartConnectsSendsStopListOnceAndDisposeClosesSocket()
+        {
+            string configXml;
+            using (var run = new PluginRun())
+            {
+                run.WaitForStart();
+                Assert.Equal(new[] { "auth", "logout" }, run.BackOffice.With("/resto/api/").Select(l => l.Split('?')[0].Split('/').Last()));
+                Assert.Contains("Plugin connected", run.Qr.With("Plugin"));
+                run.Qr.WaitFor("Answered");
+                Assert.Single(run.Qr.With("\"method\":\"sync-stop-list\""));
+                configXml = File.ReadAllText(Path.Combine(run.DataFolder, "config.xml"));
+                run.Command("quit");
+                run.Host.WaitFor("Plugin Disposed");
+                run.Qr.WaitFor("Plugin disconnected");
+            }
+            Assert.Contains("<joinDuplicateRowsInOrder>false</joinDuplicateRowsInOrder>", configXml);
+        }
+
+        [Fact]
+        public void StartStopsWhenDuplicateRowsWereJoinedOrBackOfficeRefuses()
+        {
+            using (var run = new PluginRun(prepareData: folder =>
+                       File.WriteAllText(Path.Combine(folder, "config.xml"), "<config>\n  <joinDuplicateRowsInOrder>true</joinDuplicateRowsInOrder>\n</config>\n")))
+            {
+                run.Host.WaitFor("Перезагрузите iiko.");
+                Assert.Contains("<joinDuplicateRowsInOrder>false</joinDuplicateRowsInOrder>", File.ReadAllText(Path.Combine(run.DataFolder, "config.xml")));
+                Assert.Empty(run.Qr.With("Plugin connected"));
+            }
+
+            using (var run = new PluginRun(officePassword: "another-password"))
+            {
+                run.Host.WaitFor("Проверьте настройки подключения в конфиге плагина.");
+                Assert.Empty(run.Qr.With("Plugin connected"));
+            }
+        }
+
+        [Fact]
+        public void PluginReconnectsAfterTheServiceDropsTheConnection()
+        {
+            using var run = new PluginRun();
+            run.WaitForStart();
+            var (qrFrom, hostFrom) = (run.Qr.Count, run.Host.Count);
+            run.QrCommand("drop");
+            run.Qr.WaitFor("Plugin connected", qrFrom, 30);
+            run.Host.WaitFor("Listening...", hostFrom);
+            Assert.Equal(3, run.Call("GET_HALLS", new { idempotencyKey = "k" })["result"].Count());
+        }
+    }
+}
