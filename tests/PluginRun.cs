@@ -44,8 +44,16 @@ namespace LormeDor.Front.ChoiceQr.Tests
                 .Descendants("add").ToDictionary(e => (string)e.Attribute("key"), e => (string)e.Attribute("value"));
             _backOffice = StartServer("BackOffice", BackOffice,
                 $"{settings["IikoOfficeServerAddress"]}:{settings["IikoOfficeServerPort"]}/ {settings["IikoOfficeLogin"]} {officePassword ?? settings["IikoOfficePassword"]} \"{DataFolder}/front.json\"");
-            _qr = StartServer("QrMenuService", Qr,
-                $"{settings["WebSocketAddress"].Replace("ws://", "http://")} {settings["AuthHeaderName"]} {settings["AuthHeaderValue"]}");
+            try
+            {
+                _qr = StartServer("QrMenuService", Qr,
+                    $"{settings["WebSocketAddress"].Replace("ws://", "http://")} {settings["AuthHeaderName"]} {settings["AuthHeaderValue"]}");
+            }
+            catch
+            {
+                _backOffice.Kill();
+                throw;
+            }
             var output = new LineWriter();
             Host = output.Lines;
             _host = Task.Run(() => FrontHost.Program.Run(pluginFolder, Path.Combine(DataFolder, "front.json"), new CommandReader(_commands), output));
@@ -113,10 +121,21 @@ namespace LormeDor.Front.ChoiceQr.Tests
                 UseShellExecute = false,
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true,
+                RedirectStandardError = true,
             });
             server.OutputDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
+            server.ErrorDataReceived += (_, e) => { if (e.Data != null) lines.Add(e.Data); };
             server.BeginOutputReadLine();
-            lines.WaitFor("listening");
+            server.BeginErrorReadLine();
+            try
+            {
+                lines.WaitFor("listening");
+            }
+            catch
+            {
+                server.Kill();
+                throw;
+            }
             return server;
         }
 
@@ -185,7 +204,18 @@ namespace LormeDor.Front.ChoiceQr.Tests
     /// </summary>
     public sealed class StartedPlugin : PluginRun
     {
-        public StartedPlugin() => WaitForStart();
+        public StartedPlugin()
+        {
+            try
+            {
+                WaitForStart();
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
+        }
     }
 
     public sealed class Lines
