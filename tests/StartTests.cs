@@ -29,7 +29,7 @@ namespace LormeDor.Front.ChoiceQr.Tests
         public void StartStopsWhenDuplicateRowsWereJoinedOrBackOfficeRefuses()
         {
             using (var run = new PluginRun(prepareData: folder =>
-                       File.WriteAllText(Path.Combine(folder, "config.xml"), "<config>\n  <joinDuplicateRowsInOrder>true</joinDuplicateRowsInOrder>\n</config>\n")))
+                       File.WriteAllText(Path.Combine(folder, "config.xml"), File.ReadAllText(Path.Combine(folder, "config.xml")).Replace(">false<", ">true<"))))
             {
                 run.Host.WaitFor("Перезагрузите iiko.");
                 Assert.Contains("<joinDuplicateRowsInOrder>false</joinDuplicateRowsInOrder>", File.ReadAllText(Path.Combine(run.DataFolder, "config.xml")));
