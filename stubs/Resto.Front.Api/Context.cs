@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Disposables;
 using System.Reactive.Subjects;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Cheques;
@@ -32,13 +33,8 @@ namespace Resto.Front.Api
         public void Error(string message) => Write("ERROR", message);
         public void Error(string message, Exception exception) => Write("ERROR", message + Environment.NewLine + exception);
 
-        internal static void Write(string level, string message)
-        {
-            lock (Console.Out)
-            {
-                Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [{level}] {message}");
-            }
-        }
+        internal static void Write(string level, string message) =>
+            Console.WriteLine($"{DateTime.Now:HH:mm:ss.fff} [{level}] {message}");
     }
 
     public sealed class Integration
@@ -66,7 +62,7 @@ namespace Resto.Front.Api
         public IDisposable Subscribe(Func<Guid, CashCheque> handler)
         {
             lock (_handlers) _handlers.Add(handler);
-            return new Unsubscriber(() => { lock (_handlers) _handlers.Remove(handler); });
+            return Disposable.Create(() => { lock (_handlers) _handlers.Remove(handler); });
         }
 
         internal IReadOnlyList<CashCheque> Raise(Guid orderId)
@@ -74,19 +70,6 @@ namespace Resto.Front.Api
             List<Func<Guid, CashCheque>> handlers;
             lock (_handlers) handlers = _handlers.ToList();
             return handlers.Select(handler => handler(orderId)).ToList();
-        }
-    }
-
-    internal sealed class Unsubscriber : IDisposable
-    {
-        private Action _dispose;
-
-        public Unsubscriber(Action dispose) => _dispose = dispose;
-
-        public void Dispose()
-        {
-            _dispose?.Invoke();
-            _dispose = null;
         }
     }
 }

@@ -76,7 +76,7 @@ namespace Resto.Front.Api
             return Current = front;
         }
 
-        internal Order Order(Guid id) => AllOrders.ById(id) ?? throw new KeyNotFoundException($"Order {id} not found.");
+        internal Order Order(Guid id) => AllOrders.ById(id).Required("Order", id);
 
         /// <summary>
         /// A closed or deleted order takes no more edits.

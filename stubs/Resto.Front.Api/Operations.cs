@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reactive.Disposables;
 using Resto.Front.Api.Data.Assortment;
 using Resto.Front.Api.Data.Brd;
 using Resto.Front.Api.Data.Orders;
@@ -130,7 +131,7 @@ namespace Resto.Front.Api
         {
             var button = (caption, onClick);
             lock (MenuButtons) MenuButtons.Add(button);
-            return new Unsubscriber(() => { lock (MenuButtons) MenuButtons.Remove(button); });
+            return Disposable.Create(() => { lock (MenuButtons) MenuButtons.Remove(button); });
         }
 
         private static T Read<T>(Func<Front, T> read)
