@@ -190,11 +190,12 @@ namespace LormeDor.Front.ChoiceQr
                     city = address.Street.City;
                     // With no known city in the text, the first word is treated as a city name and
                     // removed, and the order's current city is used instead.
-                    streetName = substringAddress.Replace(substringAddress.Split(' ').First(), "").Trim();
+                    streetName = substringAddress.Remove(0, substringAddress.Split(' ').First().Length).Trim();
                 }
                 else
                 {
-                    streetName = substringAddress.Replace(city.Name, "").Trim();
+                    // Only the first occurrence, the city in front of the street, is removed.
+                    streetName = substringAddress.Remove(substringAddress.IndexOf(city.Name, StringComparison.Ordinal), city.Name.Length).Trim();
                 }
 
                 List<string> charactersForRemove = new List<string>()

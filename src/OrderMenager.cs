@@ -97,9 +97,15 @@ namespace LormeDor.Front.ChoiceQR
         {
             PluginContext.Log.Info("Split order");
 
-            // Paid items are matched only by order item id; the amounts used later come from the
-            // source order, not from the request.
+            // Paid items are matched by order item id; each takes the amount paid from the request,
+            // and its modifiers are cut in the same proportion.
             var mappedPaidItems = OrderHelper.GetItems(orderToSplit).Where(itemInOrder => orderDetails.Items.Any(paidItem => paidItem.ItemId == itemInOrder.ItemId)).ToList();
+            foreach (var mappedPaidItem in mappedPaidItems)
+            {
+                var paidAmount = orderDetails.Items.First(paidItem => paidItem.ItemId == mappedPaidItem.ItemId).Amount;
+                mappedPaidItem.Modifiers.ForEach(modifier => modifier.Amount = modifier.Amount * paidAmount / mappedPaidItem.Amount);
+                mappedPaidItem.Amount = paidAmount;
+            }
 
             if (mappedPaidItems.Count == 0)
             {
@@ -209,8 +215,8 @@ namespace LormeDor.Front.ChoiceQR
                 switch (matchingOrderItem)
                 {
                     case IOrderProductItem productItem:
-                        // Product items keep the paid amount. Compound items below get no amount
-                        // argument.
+                        // Product items are added with the paid amount; compound items below are
+                        // added as one unit and then set to it.
                         var newOrderProductItem = session.AddOrderProductItem(paidItem.Amount, product, orderStub, guestStub, paidItem.Size);
                         FillOrderItemModifiers(paidItem, session, orderStub, newOrderProductItem);
                         break;
@@ -219,6 +225,7 @@ namespace LormeDor.Front.ChoiceQR
                         // attach to it.
                         var newOrderCompoundItem = session.AddOrderCompoundItem(product, orderStub, guestStub, paidItem.Size);
                         session.AddPrimaryComponent(product, orderStub, newOrderCompoundItem);
+                        session.ChangeOrderCookingItemAmount(paidItem.Amount, newOrderCompoundItem, orderStub);
                         FillOrderItemModifiers(paidItem, session, orderStub, newOrderCompoundItem);
                         break;
                 }
@@ -230,6 +237,11 @@ namespace LormeDor.Front.ChoiceQR
             foreach (var modifier in paidItem.Modifiers)
             {
                 var modifierProduct = PluginContext.Operations.TryGetProductById(modifier.ProductId);
+                if (modifierProduct == null)
+                {
+                    PluginContext.Log.Error($"Modifier product with ID {modifier.ProductId} Name {modifier.Name} not found.");
+                    continue;
+                }
                 IProductGroup metiModifierGroup = null;
                 try
                 {
@@ -294,7 +306,7 @@ namespace LormeDor.Front.ChoiceQR
                 return;
             }
 
-            PluginContext.Operations.AddDonation(_credentials, order, donation, donation.PaymentTypes.FirstOrDefault(), additionalPaymentData as IPaymentItemAdditionalData, true, amount);
+            PluginContext.Operations.AddDonation(_credentials, order, donation, donation.PaymentTypes.First(pt => pt.Id == paymentInfo.TipsTypeId), additionalPaymentData as IPaymentItemAdditionalData, true, amount);
         }
     }
 }

@@ -54,7 +54,7 @@ namespace LormeDor.Front.ChoiceQr.Tests
             Assert.Equal(new[] { "1:1 5:1", "3:1 " }, Items(source));
             Assert.Equal(new[] { "03 19.5", "04 9.75" }, Discounts(source));
 
-            var paid = state["orders"].Single(o => (int)o["number"] != 1 && o["compoundItems"].Any());
+            var paid = state["orders"].Single(o => (int)o["number"] != 1 && (string)o["tableIds"][0] == "11000000-0000-0000-0000-000000000001" && o["compoundItems"].Any());
             Assert.Equal(("Closed", 405m, 384.75m), ((string)paid["status"], (decimal)paid["fullSum"], (decimal)paid["resultSum"]));
             Assert.Equal(new[] { "1:1 5:1" }, Items(paid));
             Assert.Equal(("2", "6"), (((string)paid["compoundItems"][0]["primaryProductId"]).Substring(35), ((string)paid["compoundItems"][0]["commonModifiers"][0]["productId"]).Substring(35)));
@@ -64,6 +64,30 @@ namespace LormeDor.Front.ChoiceQr.Tests
             var tipsOrder = state["orders"].Single(o => o["items"].Any(i => ((string)i["productId"]).EndsWith("7")));
             Assert.Equal(("Closed", 10m), ((string)tipsOrder["status"], (decimal)tipsOrder["payments"].Single()["sum"]));
             Assert.Equal(new[] { "11000000-0000-0000-0000-000000000001" }, new[] { paid, tipsOrder }.Select(o => (string)o["tableIds"].Single()).Distinct());
+        }
+
+        [Fact]
+        public void PartialPaymentMapsEachOrderLineOnceAndMovesCompoundItemsWithTheirAmount()
+        {
+            // Order 7: Borscht 1, Borscht 2 with sour cream 2, Latte 1 and Pizza 2 with cheese 2; Latte stays.
+            var details = new
+            {
+                items = new[]
+                {
+                    new { id = "30000000-0000-0000-0000-000000000001", amount = 1, modifiers = new object[0] },
+                    new { id = "30000000-0000-0000-0000-000000000001", amount = 1, modifiers = new object[] { new { id = "30000000-0000-0000-0000-000000000005", amount = 1 } } },
+                    new { id = "30000000-0000-0000-0000-000000000002", amount = 2, modifiers = new object[] { new { id = "30000000-0000-0000-0000-000000000006", amount = 2 } } },
+                },
+            };
+            Pay("80000000-0000-0000-0000-000000000007", 79500, new { tipsAmount = 0 }, details, "lines");
+            _run.Host.WaitFor("number '7' paid partially.");
+
+            var state = _run.State();
+            Assert.Equal(new[] { "1:1 5:1", "3:1 " }, Items(PluginRun.Order(state, "80000000-0000-0000-0000-000000000007")));
+            var paid = state["orders"].Single(o => (int)o["number"] > 8 && (string)o["tableIds"][0] == "11000000-0000-0000-0000-000000000002");
+            Assert.Equal(new[] { "1:1 ", "1:1 5:1" }, Items(paid));
+            Assert.Equal(("2", 2m, 2m), (((string)paid["compoundItems"].Single()["primaryProductId"]).Substring(35), (decimal)paid["compoundItems"][0]["amount"], (decimal)paid["compoundItems"][0]["commonModifiers"][0]["amount"]));
+            Assert.Equal(("Closed", 795m), ((string)paid["status"], (decimal)paid["payments"].Single()["sum"]));
         }
 
         [Fact]
@@ -80,10 +104,23 @@ namespace LormeDor.Front.ChoiceQr.Tests
             var ordersBefore = _run.State()["orders"].Count();
             Pay("80000000-0000-0000-0000-000000000005", 24000, new { tipsAmount = 0 }, details, "whole");
             _run.Host.WaitFor("number '5' paid partially.");
+            // Order 8 has Borscht twice, once with sour cream: each entry is compared with its own line.
+            details = new
+            {
+                items = new[]
+                {
+                    new { id = "30000000-0000-0000-0000-000000000001", amount = 2, modifiers = new object[] { new { id = "30000000-0000-0000-0000-000000000005", amount = 2 } } },
+                    new { id = "30000000-0000-0000-0000-000000000001", amount = 1, modifiers = new object[0] },
+                },
+            };
+            Pay("80000000-0000-0000-0000-000000000008", 39000, new { tipsAmount = 0 }, details, "whole-8");
+            _run.Host.WaitFor("number '8' paid partially.");
 
             var state = _run.State();
             var order = PluginRun.Order(state, "80000000-0000-0000-0000-000000000005");
             Assert.Equal(("Closed", 240m), ((string)order["status"], (decimal)order["payments"].Single()["sum"]));
+            order = PluginRun.Order(state, "80000000-0000-0000-0000-000000000008");
+            Assert.Equal(("Closed", 390m), ((string)order["status"], (decimal)order["payments"].Single()["sum"]));
             Assert.Equal(ordersBefore, state["orders"].Count());
         }
 

@@ -118,7 +118,8 @@ namespace LormeDor.Front.ChoiceQr.Tests
             var from = _run.Host.Count;
             _run.Command("delivery 90000000-0000-0000-0000-000000000003");
             _run.Command("delivery 90000000-0000-0000-0000-000000000004");
-            _run.Host.WaitFor("for order number : 104", from);
+            _run.Command("delivery 90000000-0000-0000-0000-000000000005");
+            _run.Host.WaitFor("for order number : 105", from);
             var state = _run.State();
 
             var withDiscount = PluginRun.Order(state, "90000000-0000-0000-0000-000000000003");
@@ -133,6 +134,9 @@ namespace LormeDor.Front.ChoiceQr.Tests
             // "Brovary" is no city of the front: the street goes to the city of the order's street.
             street = StreetOf(state, "90000000-0000-0000-0000-000000000004");
             Assert.Equal(("Franka", "60000000-0000-0000-0000-000000000001"), ((string)street["name"], (string)street["cityId"]));
+            // Only the city in front of the street is taken out of "Lviv Lvivska 3".
+            street = StreetOf(state, "90000000-0000-0000-0000-000000000005");
+            Assert.Equal(("Lvivska", "60000000-0000-0000-0000-000000000002"), ((string)street["name"], (string)street["cityId"]));
         }
 
         private static JToken StreetOf(JObject state, string deliveryOrderId) =>

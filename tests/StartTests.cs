@@ -21,12 +21,14 @@ namespace LormeDor.Front.ChoiceQr.Tests
                 run.Command("quit");
                 run.Host.WaitFor("Plugin Disposed");
                 run.Qr.WaitFor("Plugin disconnected");
+                run.Host.WaitFor("Plugin disposed.");
+                Assert.Empty(run.Host.With("still subscribed"));
             }
             Assert.Contains("<joinDuplicateRowsInOrder>false</joinDuplicateRowsInOrder>", configXml);
         }
 
         [Fact]
-        public void StartStopsWhenDuplicateRowsWereJoinedOrBackOfficeRefuses()
+        public void StartStopsWhenDuplicateRowsWereJoinedOrBackOfficeRefusesAndGoesOnWithoutTheSetting()
         {
             using (var run = new PluginRun(prepareData: folder =>
                        File.WriteAllText(Path.Combine(folder, "config.xml"), File.ReadAllText(Path.Combine(folder, "config.xml")).Replace(">false<", ">true<"))))
@@ -41,6 +43,10 @@ namespace LormeDor.Front.ChoiceQr.Tests
                 run.Host.WaitFor("Проверьте настройки подключения в конфиге плагина.");
                 Assert.Empty(run.Qr.With("Plugin connected"));
             }
+
+            // A config.xml without the setting keeps the POS program's default, and the start goes through.
+            using (var run = new PluginRun(prepareData: folder => File.WriteAllText(Path.Combine(folder, "config.xml"), "<config>\n</config>\n")))
+                run.WaitForStart();
         }
 
         [Fact]
@@ -53,6 +59,7 @@ namespace LormeDor.Front.ChoiceQr.Tests
             run.Qr.WaitFor("Plugin connected", qrFrom, 30);
             run.Host.WaitFor("Listening...", hostFrom);
             Assert.Equal(3, run.Call("GET_HALLS", new { idempotencyKey = "k" })["result"].Count());
+            Assert.Empty(run.Host.With("Something went wrong in Websocket service.", hostFrom));
         }
     }
 }

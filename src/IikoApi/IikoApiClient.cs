@@ -149,17 +149,8 @@ namespace LormeDor.Front.ChoiceQr.IikoApi
         private Uri GetProductListUri(IList<Guid> productIds)
         {
             var queryString = new StringBuilder().Append("v2/entities/products/list?");
-            // An empty list makes Last throw; a duplicate of the last id leaves out the separator
-            // after its earlier copy.
-            Guid last = productIds.Last();
-            foreach (Guid productId in productIds)
-            {
-                queryString.Append($"ids={productId}");
-                if (productId != last)
-                {
-                    queryString.Append("&");
-                }
-            }
+            // One "ids" parameter per id, separated by "&"; an empty list gives no parameters.
+            queryString.Append(string.Join("&", productIds.Select(productId => $"ids={productId}")));
             return new Uri(queryString.ToString(), UriKind.Relative);
         }
     }

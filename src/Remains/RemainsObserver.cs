@@ -35,12 +35,10 @@ namespace LormeDor.Front.ChoiceQr.Remains
             .Operations.GetStopListProductsRemainingAmounts()
             .ToDictionary(k => k.Key.Product, v => v.Value);
 
-        public RemainsObserver(PluginLogger logger)
+        public RemainsObserver(PluginLogger logger) : this()
         {
+            // The subscription is this object's own, so disposing it ends the subscription.
             _pluginLogger = logger;
-            // The returned instance is discarded, and a second constructor call reuses the
-            // subscription built by the first.
-            Initialize();
         }
 
 

@@ -138,6 +138,9 @@ namespace LormeDor.Front.ChoiceQr.Rpc
                     return;
                 }
 
+                // A new request starts clear of an earlier request's error; one that waits below
+                // still sees the error of the request it waited for.
+                OrderWithPaidErrorCache.Remove(orderId);
                 await PayRequestHelper.WaitIfOrderProcessingByPreviousRequest(order, logger);
 
                 OrderValidation.ThrowIfNotValidToProcess(order.Id, paymentInfo, details);
@@ -172,7 +175,6 @@ namespace LormeDor.Front.ChoiceQr.Rpc
             }
 
             CurrentlyPayingOrderCache.Remove(orderId, idempotencyKey);
-            OrderWithPaidErrorCache.Remove(orderId);
         }
 
 

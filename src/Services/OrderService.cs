@@ -75,7 +75,7 @@ namespace LormeDor.Front.ChoiceQr.Services
                 var order = PluginContext.Operations.GetOrderById(orderToChange.Id);
 
                 // Items missing from the order are logged and skipped; if every item is missing,
-                // nothing is submitted and the loop repeats.
+                // there is nothing to submit and the loop ends.
                 foreach (var itemToChangeOrDelete in itemsToChangeOrDeleteInOrder)
                 {
                     var orderItemToChangeOrDelete = order.Items.FirstOrDefault(i => i.Id == itemToChangeOrDelete.ItemId);
@@ -124,6 +124,10 @@ namespace LormeDor.Front.ChoiceQr.Services
                     {
                         _logger.WaitAndLog(_submitChangesFailedMessage, ref isBackOfficeLogged);
                     }
+                }
+                else
+                {
+                    break;
                 }
             } while (!isSubmitted);
         }
@@ -359,16 +363,21 @@ namespace LormeDor.Front.ChoiceQr.Services
                     _logger.WaitAndLog(_submitChangesFailedMessage, ref isBackOfficeLogged2);
                     continue;
                 }
-                // Short pause after submitting, before the order is read again and closed.
+                // Short pause after submitting, before the order is read again and closed; closing
+                // is then retried until it succeeds, without adding the payment item again.
                 Thread.Sleep(750);
                 
-                order = PluginContext.Operations.GetOrderById(order.Id);
-                isOrderPaid = TryPayOrder(credentials, order);
-                
-                if (!isOrderPaid)
+                do
                 {
-                    _logger.WaitAndLog(_payOrderFailedMessage, ref isBackOfficeLogged);
+                    order = PluginContext.Operations.GetOrderById(order.Id);
+                    isOrderPaid = TryPayOrder(credentials, order);
+
+                    if (!isOrderPaid)
+                    {
+                        _logger.WaitAndLog(_payOrderFailedMessage, ref isBackOfficeLogged);
+                    }
                 }
+                while (!isOrderPaid);
             }
             while (!isSubmitted);
             if (!isOrderPaid)

@@ -66,6 +66,9 @@ namespace LormeDor.Front.ChoiceQr.WebSocket
             try
             {
                 _logger.LogInfo("Starting...", _source);
+                // The previous socket is released here too, as StopWebSocket runs only for one
+                // that had connected.
+                websocket?.Dispose();
                 websocket = new ClientWebSocket();
                 websocket.Options.SetRequestHeader(authHeaderName, authHeaderValue);
                 // Keep-alive pings every 120 seconds let idle drops surface as a non-open state
@@ -73,6 +76,7 @@ namespace LormeDor.Front.ChoiceQr.WebSocket
                 websocket.Options.KeepAliveInterval = TimeSpan.FromSeconds(120);
                 // A fresh token source per connection, so stopping one socket cancels only what
                 // was started with its token.
+                cancelTokenSource?.Dispose();
                 cancelTokenSource = new CancellationTokenSource();
                 cancelToken = cancelTokenSource.Token;
                 // Blocks until the handshake ends; a failed connect is caught below, leaving the
@@ -108,12 +112,12 @@ namespace LormeDor.Front.ChoiceQr.WebSocket
                 // that loop checks the same token.
                 CancelExecutingTasks();
                 // A socket still connecting cannot be closed with a handshake, so it is aborted
-                // instead.
+                // instead; one already closed or aborted is only disposed.
                 if (websocket.State == WebSocketState.Connecting)
                 {
                     websocket.Abort();
                 }
-                else
+                else if (websocket.State is WebSocketState.Open or WebSocketState.CloseReceived or WebSocketState.CloseSent)
                 {
                     websocket.CloseAsync(WebSocketCloseStatus.NormalClosure, String.Empty, CancellationToken.None).Wait();
                 }

@@ -95,6 +95,8 @@ namespace FrontHost
                 }
             }
             plugin.Dispose();
+            if (PluginContext.Notifications.StopList.HasObservers || PluginContext.Notifications.DeliveryOrders.HasObservers)
+                Console.WriteLine("Notifications still subscribed after the plugin was disposed.");
             Console.WriteLine("Plugin disposed.");
         }
 

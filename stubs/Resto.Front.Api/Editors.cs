@@ -46,6 +46,7 @@ namespace Resto.Front.Api.Editors
         void AddPrimaryComponent(IProduct product, INewOrderStub order, INewOrderRootItemStub compoundItem);
         void AddOrderModifierItem(int amount, IProduct product, IProductGroup productGroup, INewOrderStub order, INewOrderRootItemStub item);
         void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order);
+        void ChangeOrderCookingItemAmount(decimal amount, INewOrderRootItemStub item, INewOrderStub order);
         void DeleteOrderItem(IOrder order, IOrderCookingItem item);
         void DeletePrintedOrderItems(string comment, WriteoffOptions writeoffOptions, IOrder order, IEnumerable<IOrderRootItem> items);
         void AddFlexibleSumDiscount(decimal sum, IDiscountType discountType, IOrder order);
@@ -126,10 +127,14 @@ namespace Resto.Front.Api.Editors
         /// <summary>
         /// The item's modifiers change in proportion, as they go with each unit of the item.
         /// </summary>
-        public void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order) =>
+        public void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order) => ChangeItemAmount(amount, item.Id, order.Id);
+
+        public void ChangeOrderCookingItemAmount(decimal amount, INewOrderRootItemStub item, INewOrderStub order) => ChangeItemAmount(amount, item.Id, order.Id);
+
+        private void ChangeItemAmount(decimal amount, Guid itemId, Guid orderId) =>
             Edits.Add(front =>
             {
-                var orderItem = front.Editable(order.Id).Item(item.Id);
+                var orderItem = front.Editable(orderId).Item(itemId);
                 orderItem.ModifierItems.ForEach(m => m.Amount = m.Amount * amount / orderItem.Amount);
                 orderItem.Amount = amount;
             });

@@ -89,7 +89,7 @@ namespace LormeDor.Front.ChoiceQr.ProcessingRequests.RPCMethods
                 rawOrder.BillTime,
                 OrderHelper.GetItems(rawOrder),
                 rawOrder.Discounts.Select(
-                    discount => new Discount(discount.DiscountType.Id, discount.DiscountType.DiscountByFlexibleSum))
+                    discount => new LormeDor.Front.ChoiceQR.ProcessingRequests.DTOs.Discount(discount.DiscountType.Id, discount.DiscountType.DiscountByFlexibleSum))
                     .ToList(),
                 new Waiter(rawOrder.Waiter.Id, rawOrder.Waiter.Name),
                 rawOrder.Tables.Select(t => new Table(t.Id, t.Number)).ToList(),

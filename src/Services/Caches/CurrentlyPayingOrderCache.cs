@@ -38,13 +38,13 @@ namespace LormeDor.Front.ChoiceQr.Services.Caches
 		public static bool Exists(Guid orderId)
 		{
 			// Matches any key, so WaitUntilOrderPaid keeps waiting while any entry for the order
-			// remains.
-			return _orders.FirstOrDefault(x => x.OrderId == orderId) != null;
+			// remains. Searches hold the collection's lock, as other threads add and remove.
+			lock (_orders.SyncRoot) return _orders.FirstOrDefault(x => x.OrderId == orderId) != null;
 		}
 
 		public static bool Exists(Guid orderId, string idempotencyKey)
         {
-			return _orders.FirstOrDefault(x => x.OrderId == orderId && x.IdempotencyKey == idempotencyKey) != null;
+			lock (_orders.SyncRoot) return _orders.FirstOrDefault(x => x.OrderId == orderId && x.IdempotencyKey == idempotencyKey) != null;
         }
 
 		/// <summary>
@@ -53,7 +53,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Caches
 		public static Guid? GetOrderIdByTableId(Guid tableId)
 		{
 			// Returns the first order covering the table, or null when none does.
-			return _orders.FirstOrDefault(o => o.TableIds.Any(t => t == tableId))?.OrderId;
+			lock (_orders.SyncRoot) return _orders.FirstOrDefault(o => o.TableIds.Any(t => t == tableId))?.OrderId;
 		}
 
 		/// <summary>
@@ -63,7 +63,8 @@ namespace LormeDor.Front.ChoiceQr.Services.Caches
 		{
 			// Only the entry with the same key is removed; entries for that order under other keys
 			// stay.
-			var item = _orders.FirstOrDefault(x => x.OrderId == orderId && x.IdempotencyKey == idempotencyKey);
+			CurrentlyPayingOrder item;
+			lock (_orders.SyncRoot) item = _orders.FirstOrDefault(x => x.OrderId == orderId && x.IdempotencyKey == idempotencyKey);
 			if (item == null)
 			{
 				return;

@@ -36,9 +36,11 @@ public static class IikoConfigHelper
         var configFilePath = $"{filePath}\\config.xml";
 
         var fileLines = File.ReadAllLines(configFilePath);
-        // Only the first line containing the setting name is checked; if none exists the index is
-        // -1 and the array access throws.
+        // Only the first line containing the setting name is checked; with no such line the
+        // setting keeps the POS program's default and nothing is changed.
         var targetLineIndex = Array.FindIndex(fileLines, x => x.Contains("joinDuplicateRowsInOrder"));
+        if (targetLineIndex < 0)
+            return false;
         var targetLine = fileLines[targetLineIndex];
 
         var isTurnedOn = targetLine.Contains("true");

@@ -51,9 +51,11 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                 if (compoundItem != null && compoundItem.PrimaryComponent.Product.Id == itemToAdd.ProductId)
                 {
                     // A compound item needs its primary component added separately before
-                    // modifiers can be attached to it.
+                    // modifiers can be attached to it; it is added as one unit, so the requested
+                    // amount is set afterwards.
                     var compoundItemStub = session.AddOrderCompoundItem(compoundItem.PrimaryComponent.Product, newOrderStub, guestStub, itemToAdd.Size);
                     session.AddPrimaryComponent(compoundItem.PrimaryComponent.Product, newOrderStub, compoundItemStub);
+                    session.ChangeOrderCookingItemAmount(itemToAdd.Amount, compoundItemStub, newOrderStub);
                     FillItemModifiersInOrder(itemToAdd, session, newOrderStub, compoundItemStub);
                     return;
                 }
@@ -76,7 +78,10 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
             }
             foreach (var paidItem in payDetails.Items)
             {
-                var orderItem = orderItems.Find(oi => oi.ProductId == paidItem.ProductId);
+                // The group with the same product and the same modifier set as the paid entry.
+                var orderItem = orderItems.Find(oi => oi.ProductId == paidItem.ProductId
+                                                      && oi.Modifiers.Count == (paidItem.Modifiers?.Count ?? 0)
+                                                      && oi.Modifiers.All(m => paidItem.Modifiers.Any(pm => pm.ProductId == m.ProductId)));
                 if (orderItem == null)
                 {
                     return false;
@@ -163,7 +168,8 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
 
         /// <summary>
         /// For each paid entry, takes order lines of that product whose modifiers are all in the
-        /// paid entry, and takes amounts from them in order.
+        /// paid entry, and takes amounts from them in order; a line taken for one entry is not
+        /// taken again for a later one.
         /// </summary>
         public static List<Item> GetPaidItemsMappedWithOrderItems(IOrder partiallyPaidOrder, PayDetails payDetails)
         {
@@ -179,6 +185,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                                            receivedPaidItem.Modifiers.Any(paidModifier => paidModifier.ProductId == modifierInOrder.ProductId))).ToList();
                 var orderItemsForPaidItem = GetOrderItemsMappedWithReceivedPaidItem(receivedPaidItem, possibleOrderItems);
                 result.AddRange(orderItemsForPaidItem);
+                items.RemoveAll(orderItemsForPaidItem.Contains);
             }
 
             return result;
@@ -189,6 +196,11 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
             foreach (var modifier in item.Modifiers)
             {
                 var productModifier = PluginContext.Operations.TryGetProductById(modifier.ProductId);
+                if (productModifier == null)
+                {
+                    PluginContext.Log.Error($"Modifier product with ID {modifier.ProductId} Name {modifier.Name} not found.");
+                    continue;
+                }
                 IProductGroup productGroup = null;
 
                 if (modifier.GroupId.HasValue)
@@ -298,13 +310,15 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                 }
                 else if (orderItem.Amount > paidItemAmount)
                 {
-                    // This changes the Item from the passed list itself, and its modifiers are set
-                    // to the same amount as the product.
-                    orderItem.Amount = paidItemAmount;
+                    // This changes the Item from the passed list itself; its sum and its modifiers'
+                    // amounts and sums are cut in the same proportion as its amount.
+                    orderItem.ResultSum = orderItem.ResultSum * paidItemAmount / orderItem.Amount;
                     foreach (var modifier in orderItem.Modifiers)
                     {
-                        modifier.Amount = paidItemAmount;
+                        modifier.Amount = modifier.Amount * paidItemAmount / orderItem.Amount;
+                        modifier.ResultSum = modifier.ResultSum * paidItemAmount / orderItem.Amount;
                     }
+                    orderItem.Amount = paidItemAmount;
 
                     result.Add(orderItem);
                     paidItemAmount -= orderItem.Amount;
