@@ -124,13 +124,13 @@ namespace Resto.Front.Api.Editors
             Edits.Add(front => front.Editable(order.Id).Item(item.Id).ModifierItems.Add(modifier));
         }
 
-        /// <summary>
-        /// The item's modifiers change in proportion, as they go with each unit of the item.
-        /// </summary>
         public void ChangeOrderCookingItemAmount(decimal amount, IOrderCookingItem item, IOrder order) => ChangeItemAmount(amount, item.Id, order.Id);
 
         public void ChangeOrderCookingItemAmount(decimal amount, INewOrderRootItemStub item, INewOrderStub order) => ChangeItemAmount(amount, item.Id, order.Id);
 
+        /// <summary>
+        /// The item's modifiers change in proportion, as they go with each unit of the item.
+        /// </summary>
         private void ChangeItemAmount(decimal amount, Guid itemId, Guid orderId) =>
             Edits.Add(front =>
             {
