@@ -203,9 +203,9 @@ namespace LormeDor.Front.ChoiceQr
                     @"\", "|", "/", "*", "+", "]", "[", "{", "}", "*", "!", "@", "#", "№", "$", ";", "%", "^", ":", "&", "?", "~", "`", "<", ">", "\""
                 };
 
-                foreach (var t in charactersForRemove)
+                foreach (var character in charactersForRemove)
                 {
-                    streetName = streetName.Replace(t, "");
+                    streetName = streetName.Replace(character, "");
                 }
 
                 // When nothing is left after cleanup, a shared "Empty Street" is used, and the

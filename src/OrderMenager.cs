@@ -242,14 +242,14 @@ namespace LormeDor.Front.ChoiceQR
                     PluginContext.Log.Error($"Modifier product with ID {modifier.ProductId} Name {modifier.Name} not found.");
                     continue;
                 }
-                IProductGroup metiModifierGroup = null;
+                IProductGroup modifierGroup = null;
                 try
                 {
                     if(modifier.GroupId.HasValue)
                     {
                         if (!modifier.GroupId.Equals(Guid.Empty))
                         {
-                            metiModifierGroup = PluginContext.Operations.TryGetProductGroupById(modifier.GroupId.Value);
+                            modifierGroup = PluginContext.Operations.TryGetProductGroupById(modifier.GroupId.Value);
                         }
                     }
                     
@@ -262,7 +262,7 @@ namespace LormeDor.Front.ChoiceQR
                 // runtime pick the AddOrderModifierItem overload that fits the actual stub type.
                 var casteditemStub = Convert.ChangeType(itemStub,itemStub.GetType());
                 // The amount is truncated to an int, so fractional modifier amounts are lost.
-                session.AddOrderModifierItem((int)modifier.Amount, modifierProduct, metiModifierGroup, orderStub, (dynamic)casteditemStub);
+                session.AddOrderModifierItem((int)modifier.Amount, modifierProduct, modifierGroup, orderStub, (dynamic)casteditemStub);
             }
         }
 

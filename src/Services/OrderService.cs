@@ -43,16 +43,16 @@ namespace LormeDor.Front.ChoiceQr.Services
                 return;
             }
             _logger.LogInfo($"Cancelling bill for order id '{order.Id}' number '{order.Number}'...");
-            var isBilled = false;
-            var isBackOfficeLogged = false;
+            var isBillCancelled = false;
+            var isWaitMessageLogged = false;
             // Retries with no upper bound: the loop ends only once CancelBill succeeds, so a
             // permanently locked order blocks the caller.
             do
             {
-                isBilled = TryCancelBill(order, credentials);
-                if(!isBilled) _logger.WaitAndLog(_cancelBillFailedMessage, ref isBackOfficeLogged);
+                isBillCancelled = TryCancelBill(order, credentials);
+                if(!isBillCancelled) _logger.WaitAndLog(_cancelBillFailedMessage, ref isWaitMessageLogged);
             }
-            while (!isBilled);
+            while (!isBillCancelled);
             _logger.LogInfo($"Bill cancelled in order id '{order.Id}' number '{order.Number}'.");
         }
 
@@ -65,7 +65,7 @@ namespace LormeDor.Front.ChoiceQr.Services
         {
             _logger.LogInfo($"Deleting or changing quantity of items in source order id '{orderToChange.Id}' number '{orderToChange.Number}'...");
             bool isSubmitted = false;
-            var isBackOfficeLogged = false;
+            var isWaitMessageLogged = false;
             do
             {
                 var isEditSessionCorrect = false;
@@ -122,7 +122,7 @@ namespace LormeDor.Front.ChoiceQr.Services
                     isSubmitted = IikoHelper.TrySubmitOrderChanges(credentials, editSession, out _);
                     if (!isSubmitted)
                     {
-                        _logger.WaitAndLog(_submitChangesFailedMessage, ref isBackOfficeLogged);
+                        _logger.WaitAndLog(_submitChangesFailedMessage, ref isWaitMessageLogged);
                     }
                 }
                 else
@@ -269,7 +269,7 @@ namespace LormeDor.Front.ChoiceQr.Services
             var tableIds = orderToCopy.Tables.Select(x => x.Id).ToList();
             _logger.LogInfo($"Creating new order from order Id '{orderToCopy.Id}' Number '{orderToCopy.Number}'...");
             IOrder order = null;
-            var isBackOfficeLogged = false;
+            var isWaitMessageLogged = false;
             bool isSubmitted;
             do
             {
@@ -282,7 +282,7 @@ namespace LormeDor.Front.ChoiceQr.Services
                 isSubmitted = IikoHelper.TrySubmitOrderChanges(credentials, editSession, out var submittedEntities);
                 if (!isSubmitted)
                 {
-                    _logger.WaitAndLog(_submitChangesFailedMessage, ref isBackOfficeLogged);
+                    _logger.WaitAndLog(_submitChangesFailedMessage, ref isWaitMessageLogged);
                     continue;
                 }
                 order = submittedEntities.Get(orderStub);
@@ -297,7 +297,7 @@ namespace LormeDor.Front.ChoiceQr.Services
         private void AddTips(IOrder sourceOrder, PaymentInfo paymentInfo, ICredentials credentials)
         {
             _logger.LogInfo($"Adding tips '{TipHelper.GetTipsAmount(paymentInfo)}' to order with Id '{sourceOrder.Id}' Number '{sourceOrder.Number}'...");
-            var isBackOfficeLogged = false;
+            var isWaitMessageLogged = false;
             // Tips as a dish go into a separate order that is paid on its own; tips as a payment
             // type are added to the source order.
             if (paymentInfo.Tips.TipsIsDish)
@@ -321,7 +321,7 @@ namespace LormeDor.Front.ChoiceQr.Services
                     }
                     catch (EntityAlreadyInUseException)
                     {
-                        _logger.WaitAndLog(_submitChangesFailedMessage, ref isBackOfficeLogged);
+                        _logger.WaitAndLog(_submitChangesFailedMessage, ref isWaitMessageLogged);
                         // continue goes back to the loop test with isSuccess still false, so the
                         // attempt repeats.
                         continue;
@@ -346,8 +346,8 @@ namespace LormeDor.Front.ChoiceQr.Services
             var paymentType = PluginContext.Operations.GetPaymentTypeById(paymentInfo.PaymentTypeId);
             var paymentData = IikoHelper.GetPaymentAdditionalData(paymentType);
             var isOrderPaid = false;
-            var isBackOfficeLogged = false;
-            var isBackOfficeLogged2 = false;
+            var isPayWaitMessageLogged = false;
+            var isSubmitWaitMessageLogged = false;
             bool isSubmitted;
             do
             {
@@ -360,7 +360,7 @@ namespace LormeDor.Front.ChoiceQr.Services
                 isSubmitted = IikoHelper.TrySubmitOrderChanges(credentials, editSession, out _);
                 if (!isSubmitted)
                 {
-                    _logger.WaitAndLog(_submitChangesFailedMessage, ref isBackOfficeLogged2);
+                    _logger.WaitAndLog(_submitChangesFailedMessage, ref isSubmitWaitMessageLogged);
                     continue;
                 }
                 // Short pause after submitting, before the order is read again and closed; closing
@@ -374,7 +374,7 @@ namespace LormeDor.Front.ChoiceQr.Services
 
                     if (!isOrderPaid)
                     {
-                        _logger.WaitAndLog(_payOrderFailedMessage, ref isBackOfficeLogged);
+                        _logger.WaitAndLog(_payOrderFailedMessage, ref isPayWaitMessageLogged);
                     }
                 }
                 while (!isOrderPaid);

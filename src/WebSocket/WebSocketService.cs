@@ -33,7 +33,7 @@ namespace LormeDor.Front.ChoiceQr.WebSocket
         public event EventHandler<ConnectionEventArgs> Connected;
         private event EventHandler Disconnected;
 
-        public WebSocketService(RpcService rpcManager, PluginLogger logger)
+        public WebSocketService(RpcService rpcService, PluginLogger logger)
         {
             webSocketUri = new Uri(PluginConfigSettings.Current.WebSocketAddress);
             authHeaderName = PluginConfigSettings.Current.AuthHeaderName;
@@ -41,7 +41,7 @@ namespace LormeDor.Front.ChoiceQr.WebSocket
             _logger = logger;
             // Each time the socket first opens, the RPC layer is started on it; OnConnected fires
             // this only on a transition from disconnected.
-            Connected += rpcManager.Start;
+            Connected += rpcService.Start;
             // Losing the connection closes and disposes the current socket before a new one is
             // created.
             Disconnected += StopWebSocket;

@@ -123,13 +123,13 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
             var items = GetItems(rawOrder);
             // Grouping key is the product plus its sorted modifier ids, so the same dish with
             // other modifiers stays separate.
-            var groupdedItems = items.GroupBy(x => new { x.ProductId, ModifierStringView = GetModifiersStringView(x.Modifiers) });
+            var groupedItems = items.GroupBy(x => new { x.ProductId, ModifierStringView = GetModifiersStringView(x.Modifiers) });
 
-            foreach (var pgv in groupdedItems)
+            foreach (var itemGroup in groupedItems)
             {
                 // Modifiers with the same product within a group are merged into one with summed
                 // amount and sum; name, price and group come from the first.
-                var allModifiers = pgv.SelectMany(x => x.Modifiers).GroupBy(x => x.ProductId);
+                var allModifiers = itemGroup.SelectMany(x => x.Modifiers).GroupBy(x => x.ProductId);
                 var modifiers = new List<ItemModifier>();
                 foreach (var group in allModifiers)
                 {
@@ -140,9 +140,9 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                     modifiers.Add(newModifier);
                 }
 
-                var amountProduct = pgv.Sum(x => x.Amount);
-                var resultSumProduct = pgv.Sum(x => x.ResultSum);
-                var productItem = pgv.First();
+                var amountProduct = itemGroup.Sum(x => x.Amount);
+                var resultSumProduct = itemGroup.Sum(x => x.ResultSum);
+                var productItem = itemGroup.First();
                 var newProductItem = new Item(null, productItem.ProductId, productItem.Name, productItem.Size, productItem.Price, resultSumProduct, amountProduct, modifiers);
                 result.Add(newProductItem);
             }

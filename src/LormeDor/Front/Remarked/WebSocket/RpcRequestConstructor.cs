@@ -9,20 +9,20 @@ namespace LormeDor.Front.Remarked.WebSocket
         string _method { get; set; }
         T __params { get; set; }
         
-        public string RaedyJson { get; set; }
+        public string ReadyJson { get; set; }
 
-        public RpcRequestConstructor(string _method, T __params)
+        public RpcRequestConstructor(string method, T parameters)
         {
             JsonRpcStruct<T> _struct = new JsonRpcStruct<T>()
             {
 
                 jsonrpc = "2.0",
-                method = _method,
-                _params = __params,
+                method = method,
+                _params = parameters,
                 id = Guid.NewGuid().ToString()
             };
 
-            this.RaedyJson = JsonConvert.SerializeObject(_struct);
+            this.ReadyJson = JsonConvert.SerializeObject(_struct);
         }
 
     }
