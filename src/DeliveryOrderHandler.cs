@@ -42,7 +42,7 @@ namespace LormeDor.Front.ChoiceQr
                         x => 
                           x.Entity.OrderType?.OrderServiceType != null 
                           && x.EventType == Resto.Front.Api.Data.Common.EntityEventType.Added
-                          && ((IOrder) x.Entity).OrderType.OrderServiceType == OrderServiceTypes.DeliveryByClient
+                          && x.Entity.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByClient
                           && x.Entity.Address?.Street != null
                           && x.Entity.Address.Street.Name == PluginConfigSettings.Current.DefaultIikoStreet
                     )

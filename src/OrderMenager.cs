@@ -38,7 +38,7 @@ namespace LormeDor.Front.ChoiceQR
                 var paymentType = PluginContext.Operations.GetPaymentTypeById(paymentInfo.PaymentTypeId);
 
                 // Определяем дополнительные данные для платежа
-                object additionalPaymentData = null;
+                IPaymentItemAdditionalData additionalPaymentData = null;
                 // Kinds not listed leave the additional data null, and null is what gets passed on
                 // with the payment item.
                 switch (paymentType.Kind)
@@ -69,7 +69,7 @@ namespace LormeDor.Front.ChoiceQR
                 // Re-read so the payment amount includes any tip dish added above; the passed-in
                 // instance can hold a stale sum.
                 order = PluginContext.Operations.GetOrderById(order.Id);
-                editSession.AddExternalPaymentItem(order.ResultSum, false, additionalPaymentData as IPaymentItemAdditionalData, paymentType, order);
+                editSession.AddExternalPaymentItem(order.ResultSum, false, additionalPaymentData, paymentType, order);
 
                 PluginContext.Log.Info($"Paying order id '{order.Id}'. Payment type '{paymentType.Name}'. Sum '{order.ResultSum}'");
                 PluginContext.Operations.SubmitChanges(_credentials, editSession);
@@ -258,11 +258,10 @@ namespace LormeDor.Front.ChoiceQR
                 {
                     PluginContext.Log.Error(e.ToString());
                 }
-                // ChangeType to the object's own runtime type, with the dynamic cast, lets the
-                // runtime pick the AddOrderModifierItem overload that fits the actual stub type.
-                var casteditemStub = Convert.ChangeType(itemStub,itemStub.GetType());
+                // The dynamic cast lets the runtime pick the AddOrderModifierItem overload that
+                // fits the actual stub type.
                 // The amount is truncated to an int, so fractional modifier amounts are lost.
-                session.AddOrderModifierItem((int)modifier.Amount, modifierProduct, modifierGroup, orderStub, (dynamic)casteditemStub);
+                session.AddOrderModifierItem((int)modifier.Amount, modifierProduct, modifierGroup, orderStub, (dynamic)itemStub);
             }
         }
 
@@ -271,7 +270,7 @@ namespace LormeDor.Front.ChoiceQR
             var paymentType = PluginContext.Operations.GetPaymentTypeById(paymentInfo.TipsTypeId.Value);
 
             // Определяем дополнительные данные для платежа
-            object additionalPaymentData = null;
+            IPaymentItemAdditionalData additionalPaymentData = null;
             switch (paymentType.Kind)
             {
                 case PaymentTypeKind.Card:
@@ -306,7 +305,7 @@ namespace LormeDor.Front.ChoiceQR
                 return;
             }
 
-            PluginContext.Operations.AddDonation(_credentials, order, donation, donation.PaymentTypes.First(pt => pt.Id == paymentInfo.TipsTypeId), additionalPaymentData as IPaymentItemAdditionalData, true, amount);
+            PluginContext.Operations.AddDonation(_credentials, order, donation, donation.PaymentTypes.First(pt => pt.Id == paymentInfo.TipsTypeId), additionalPaymentData, true, amount);
         }
     }
 }

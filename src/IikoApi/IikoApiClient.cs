@@ -100,7 +100,7 @@ namespace LormeDor.Front.ChoiceQr.IikoApi
             _logger.LogInfo("Authorizing on Iiko Server...", _source);
             string encryptedPassword = GetEncryptedPassword(PluginConfigSettings.Current.IikoOfficePassword);
             // The server expects the password as a lowercase hex SHA-1 digest, not as plain text.
-            Uri uri = new Uri($"auth?login=" + $"{PluginConfigSettings.Current.IikoOfficeLogin}&pass=" + $"{encryptedPassword}", UriKind.Relative);
+            Uri uri = new Uri($"auth?login={PluginConfigSettings.Current.IikoOfficeLogin}&pass={encryptedPassword}", UriKind.Relative);
             HttpResponseMessage response = _httpClient.GetAsync(uri).Result;
             var stringResult = response.Content.ReadAsStringAsync().Result;
             if (!response.IsSuccessStatusCode)
@@ -134,8 +134,7 @@ namespace LormeDor.Front.ChoiceQr.IikoApi
                 hashPasswordBytes = sha1.ComputeHash(passwordBytes);
             }
             // Turns the 20 digest bytes into 40 lowercase hex characters with no dashes.
-            var result = BitConverter.ToString(hashPasswordBytes).Replace("-", "").ToLower();
-            return result;
+            return BitConverter.ToString(hashPasswordBytes).Replace("-", "").ToLower();
         }
 
         private void SetCookies(string authorizationKey)

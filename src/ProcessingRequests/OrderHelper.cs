@@ -14,8 +14,7 @@ namespace LormeDor.Front.ChoiceQR.ProcessingRequests
         public static List<Item> GetItems(IOrder rawOrder)
         {
             var items = new List<Item>();
-            var orderItems  = rawOrder.Items.ToList();
-            foreach (var item in orderItems)
+            foreach (var item in rawOrder.Items)
             {
                 items.Add(GetItemWithModifiersFromOrderItem(item));
             }
@@ -30,7 +29,7 @@ namespace LormeDor.Front.ChoiceQR.ProcessingRequests
             switch ( orderItem )
             {
                 case IOrderProductItem productItem:
-                    var items = new Item(
+                    return new Item(
                         productItem.Id,
                         productItem.Product.Id,
                         productItem.Product.Name,
@@ -40,7 +39,6 @@ namespace LormeDor.Front.ChoiceQR.ProcessingRequests
                         productItem.Amount,
                         productItem.AssignedModifiers.Select(m=>new ItemModifiers(m)).ToList()
                         );
-                    return items;
                 case IOrderCompoundItem compoundOrderItem:
                     // Modifiers of a compound item are flattened into one list, common ones first,
                     // then those on the primary component; the group they came from is not kept.
@@ -51,7 +49,7 @@ namespace LormeDor.Front.ChoiceQR.ProcessingRequests
                     allModifiers.AddRange(primaryComponentModifiers);
                     // Product id, price and sum are taken from the primary component, while size
                     // and amount come from the compound item itself.
-                    var items1 = new Item(
+                    return new Item(
                         compoundOrderItem.Id,
                         compoundOrderItem.PrimaryComponent.Product.Id,
                         compoundOrderItem.PrimaryComponent.Product.Name,
@@ -61,7 +59,6 @@ namespace LormeDor.Front.ChoiceQR.ProcessingRequests
                         compoundOrderItem.Amount,
                         allModifiers.Select(m => new ItemModifiers(m)).ToList()
                         );
-                    return items1;
                 default:
                     // Any other root item type stops the whole conversion, so one unknown item
                     // fails GetItems for the order.

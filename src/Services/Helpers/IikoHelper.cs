@@ -120,7 +120,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
         {
             // Kinds not listed in the switch leave this null, so callers get null additional data
             // for them.
-            object data = null;
+            IPaymentItemAdditionalData data = null;
             switch (paymentType.Kind)
             {
                 case PaymentTypeKind.Card:
@@ -136,9 +136,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                     break;
             }
 
-            // Every branch builds an IPaymentItemAdditionalData, so this cast only yields null
-            // when no case matched.
-            return data as IPaymentItemAdditionalData;
+            return data;
         }
 
         /// <summary>

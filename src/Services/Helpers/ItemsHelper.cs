@@ -87,7 +87,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                     return false;
                 }
 
-                if ((decimal)paidItem.Amount != orderItem.Amount)
+                if (paidItem.Amount != orderItem.Amount)
                 {
                     return false;
                 }
@@ -107,7 +107,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
             return payDetails.Items.All(
                 paidItem => orderItems.Any(
                     orderItem => orderItem.ProductId == paidItem.ProductId
-                                 && orderItem.Amount >= (decimal)paidItem.Amount
+                                 && orderItem.Amount >= paidItem.Amount
                                  && orderItem.Modifiers.All(
                                      orderItemModifier =>
                                          paidItem.Modifiers.Any(paidItemModifier => paidItemModifier.ProductId == orderItemModifier.ProductId))));
@@ -214,7 +214,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
 
                 // The stub is passed as dynamic so the AddOrderModifierItem overload is picked by
                 // the stub's runtime type.
-                dynamic dynamicItemStub = Convert.ChangeType(itemStub, itemStub.GetType());
+                dynamic dynamicItemStub = itemStub;
                 // Modifier amount is cast to int, so any fraction is cut off.
                 session.AddOrderModifierItem((int)modifier.Amount, productModifier, productGroup, orderStub, dynamicItemStub);
             }
@@ -242,8 +242,6 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
             {
                 // For compound items only common modifiers that are not deleted are copied.
                 var filteredCommonModifiers = compoundItem.CommonModifiers.Where(x => !x.Deleted).ToList();
-                List<IOrderModifierItem> orderModifierItems = new List<IOrderModifierItem>();
-                orderModifierItems.AddRange(filteredCommonModifiers);
 
                 return new Item(
                     compoundItem.Id,
@@ -253,7 +251,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
                     compoundItem.PrimaryComponent.Price,
                     compoundItem.PrimaryComponent.ResultSum, 
                     compoundItem.Amount,
-                    orderModifierItems.Select(m => CreateModifier(m)).ToList());
+                    filteredCommonModifiers.Select(m => CreateModifier(m)).ToList());
             }
 
             // Only product and compound items are supported; any other root item type throws.
@@ -294,7 +292,7 @@ namespace LormeDor.Front.ChoiceQr.Services.Helpers
         private static List<Item> GetOrderItemsMappedWithReceivedPaidItem(ReceivedPayedItem receivedPaidItem, List<Item> possibleOrderItems)
         {
             var result = new List<Item>();
-            decimal paidItemAmount = (decimal)receivedPaidItem.Amount;
+            decimal paidItemAmount = receivedPaidItem.Amount;
 
             foreach (var orderItem in possibleOrderItems)
             {
