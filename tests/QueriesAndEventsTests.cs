@@ -84,6 +84,7 @@ namespace LormeDor.Front.ChoiceQr.Tests
         [Fact]
         public void StopListChangesSendOnlyTheProductsWhoseStateChanged()
         {
+            _run.Qr.WaitFor("\"method\":\"sync-stop-list\""); // the whole list, sent at start
             var from = _run.Qr.Count;
             _run.Command("stoplist 30000000-0000-0000-0000-000000000003 1");    // Latte 5 -> 1: sold out
             _run.Command("stoplist 30000000-0000-0000-0000-000000000004 none"); // Lemonade off the list
@@ -91,7 +92,9 @@ namespace LormeDor.Front.ChoiceQr.Tests
             _run.Command("stoplist 30000000-0000-0000-0000-000000000002 3");    // Pizza added with 3: not sent
             _run.Command("stoplist 30000000-0000-0000-0000-000000000001 1");    // no change: nothing sent
             _run.Command("stoplist 30000000-0000-0000-0000-000000000006 0");    // Cheese added with 0: sold out
-            _run.Qr.WaitFor("\"id\":\"30000000-0000-0000-0000-000000000006\"", from);
+            // Each list is sent on its own task, so they may come in any order.
+            foreach (var product in "1346")
+                _run.Qr.WaitFor($"\"id\":\"30000000-0000-0000-0000-00000000000{product}\"", from);
 
             var sent = _run.Qr.With("\"method\":\"sync-stop-list\"", from)
                 .Select(l => string.Join(",", JObject.Parse(l.Substring("Received: ".Length))["params"][0]["items"].Select(i => $"{((string)i["id"]).Last()}:{i["soldOut"]}")))
